@@ -3,10 +3,6 @@ using System.IO;
 using System.Reflection;
 using Dropbox.Api;
 using Dropbox.Api.Files;
-using Dropbox.Api.Users;
-using Dropbox.Api.Sharing;
-using DAL;
-using DistributionServer;
 using XMLManager;
 
 namespace DDCDropBox

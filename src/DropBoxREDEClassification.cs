@@ -1,5 +1,4 @@
 using Chilkat;
-using DAL;
 using DDCDropBox.Controller;
 using DDEngine;
 using Newtonsoft.Json.Linq;

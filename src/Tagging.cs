@@ -1,4 +1,3 @@
-using DDEngine.DDModule.DataTypes;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
