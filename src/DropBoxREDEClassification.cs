@@ -794,6 +794,7 @@ namespace DDCDropBox
                                             DBFileDetails.strFileID = f.ElementAt(0).FileId;
                                             DBFileDetails.strFileName = f.ElementAt(0).FileName;
                                             DBFileDetails.strFilePath = f.ElementAt(0).FilePath;
+                                            DBFileDetails.strTemplateID = DropBoxTemplateID;
 
                                             string Content = string.Empty;
                                             List<string> ContentTypeNames = new List<string>();
@@ -983,8 +984,8 @@ namespace DDCDropBox
                                                 finalTag4String = "<cps>" + TagStr1 + "</cps>";
                                                 string Tag4String = "<rlt>" + RLT.ToString() + "</rlt><mvt>" + MVT.ToString() + "</mvt><count>" + COUNT1.ToString() + "</count>";
                                                 // Builds the form
-                                                // "<crm><cps><t>name</t></cps><rlt>n</rlt><mvt>n</mvt><count>n</count></crm>".
-                                                // This string is not used in the write below.
+                                                // "<crm><cps><t>name</t></cps><rlt>n</rlt><mvt>n</mvt><count>n</count></crm>",
+                                                // written below as the fourth tag.
                                                 finalTag4String = "<crm>" + finalTag4String + Tag4String + "</crm>";
                                                 // Each declassification adds one to the counter
                                                 // carried in the tag.
@@ -995,7 +996,7 @@ namespace DDCDropBox
 
                                                 using (Tagging lTaggingOut = new Tagging())
                                                 {
-                                                    if (lTaggingOut.TagIntoFile(rest, DBFileDetails, tag2, tagCompliance, strCounts, DBFileDetails.strTagCompliance))
+                                                    if (lTaggingOut.TagIntoFile(rest, DBFileDetails, tag2, tagCompliance, strCounts, finalTag4String))
                                                     {
                                                         // The row keeps its file path but loses its
                                                         // classification type. The totals are replaced with
