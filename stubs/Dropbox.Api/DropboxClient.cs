@@ -45,6 +45,7 @@ namespace Dropbox.Api
                 if (content)
                 {
                     request.Headers.Add("Dropbox-API-Arg", json);
+                    request.Content = new ByteArrayContent(new byte[0]);
                 }
                 else
                 {
