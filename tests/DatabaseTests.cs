@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using DDCDropBox;
+using DDCDropBox.Controller;
+using XMLManager;
+using Xunit;
+
+[Collection("stand-ins")]
+public class DatabaseTests
+{
+    private static readonly string Cache = Path.Combine(StandIns.Bin, "DDCModule", "DropBoxCache");
+    private readonly StandIns s;
+
+    public DatabaseTests(StandIns standIns)
+    {
+        s = standIns;
+    }
+
+    [Fact]
+    public void CacheRecordsArePushedIntoTheCentralDatabaseUntilStopped()
+    {
+        DDCDropBoxMain main = new DDCDropBoxMain();
+        main.SuccessReportTempfuntionForDB(new DropBoxFileDetail { strServerName = "dropbox.sql", strProfileID = 7, strLastClassifyTime = "2026-12-13 10:11:12", strFileName = "pay'roll.txt", strFilePath = "/sql/pay'roll.txt", strFolderName = "sql", strFolderPath = "/sql", strPatternList = "'SSN;", strTemplateList = "PII;", RLT = "10", MVT = "20", COUNT = "2" });
+        string failed = string.Empty;
+        main.FailedReportTempfuntionForDB(new FailedDataTable { ProfileId = 7, ClassifierType = "On Demand", AgentServer = "NA", FilePath = "/sql/old.doc", FolderPath = "sql", FileName = "old.doc", ObjectType = "File", ErrorMessage = Macro.ER_FILE_TYPE, ErrorTime = "x", Criticality = "NA", ServerName = "dropbox.sql" }, ref failed);
+        string successFile = Write("Success", main.strSuccessfileStack);
+        string failedFile = Write("Failed", failed);
+
+        DropBoxSQLInsertion insertion = new DropBoxSQLInsertion();
+        try
+        {
+            Assert.True(StandIns.WaitFor(() => !File.Exists(successFile) && !File.Exists(failedFile) && s.JournalText().Contains("==== BULK")));
+            string journal = s.JournalText();
+            Assert.Contains("Insert Into [tblDropBoxSensitiveData]", journal);
+            Assert.Contains("Values ('2026-12-13 10:11:12',N'dropbox.sql', N'''SSN;', N'10', N'', ", journal);
+            Assert.Contains("N'/sql/pay''roll.txt',N'pay''roll.txt',3004,N'sql',\r\n    N'file',2,20,N'PII;');", journal);
+            Assert.Contains("insert into DropBoxServerDetails([DropBoxServer]) Values(@DropBoxServer)", journal);
+            Assert.Contains("@DropBoxServer = dropbox.sql", journal);
+            Assert.Contains("ProfileId=7; ServerName=dropbox.sql; ClassifierType=NA; AgentServer=NA; FileName=old.doc; FolderPath=sql; FilePath=/sql/old.doc; FileNameId=0", journal);
+            Assert.Contains("ErrorMessage=File type is not supported.", journal);
+        }
+        finally
+        {
+            insertion.StopSQLInsertion();
+        }
+        Assert.Contains("Central SQL Running : True", StandIns.Log("DropboxDB"));
+
+        Thread.Sleep(2500);
+        string late = Write("Failed", failed);
+        Thread.Sleep(2500);
+        Assert.True(File.Exists(late));
+        File.Delete(late);
+    }
+
+    [Fact]
+    public void ReclassifyWithoutAMatchingProfileRecordsTheErrorCentrally()
+    {
+        StandIns.InHost(() =>
+        {
+            List<DropBoxDeclassification> request = new List<DropBoxDeclassification>
+            {
+                new DropBoxDeclassification { ProfileId = "9", ServerName = "dropbox.rede", FilePath = "/rede/a.txt", FileName = "a.txt", FolderName = "rede", FolderPath = "/rede", FileId = 5 }
+            };
+            new DropBoxREDEClassification().ClassifySelectedDropbox(request, new Lazy<List<Profile>>(() => new List<Profile>()));
+        });
+
+        string journal = s.JournalText();
+        Assert.Contains("INSERT INTO [tblDropBoxErrorInfo] (ProfileId,ServerName,ClassifierType,AgentServer,FileName,FolderName,FilePath,FileNameId", journal);
+        Assert.Contains("@ProfileId = 9", journal);
+        Assert.Contains("@FilePath = /rede/a.txt", journal);
+        Assert.Contains("@FileNameId = 5", journal);
+        Assert.Contains("@ErrorMessage = Could not reclassify: No matching profile found", journal);
+    }
+
+    [Fact]
+    public void DeclassifyOfAMatchedProfileStopsAtTheLicence()
+    {
+        Profile profile = StandIns.NewProfile(s.Folder("declassify", "payroll.txt", ScanTests.Payroll));
+        s.Scan(profile);
+        string tag1 = s.Tags("/declassify/payroll.txt")["SysazoTag1"];
+        List<DropBoxDeclassification> request = new List<DropBoxDeclassification>
+        {
+            new DropBoxDeclassification { ProfileId = "7", ServerName = StandIns.Server, FilePath = "/declassify/payroll.txt", FileName = "payroll.txt", FolderName = "declassify", FolderPath = "/declassify", ContentType = "SSN" }
+        };
+
+        new DropBoxREDEClassification().DeClassifyODDropBox(request, new Lazy<List<Profile>>(() => new List<Profile> { profile }));
+
+        Assert.Equal(tag1, s.Tags("/declassify/payroll.txt")["SysazoTag1"]);
+        Assert.DoesNotContain("update [tblDropBoxSensitiveData] set ClassificationType=''", s.JournalText());
+    }
+
+    private static string Write(string kind, string records)
+    {
+        Directory.CreateDirectory(Path.Combine(Cache, kind));
+        string path = Path.Combine(Cache, kind, Guid.NewGuid().ToString("N") + ".DBxtmp");
+        File.WriteAllText(path, "<TV>" + records + "</TV>");
+        return path;
+    }
+}
