@@ -28,6 +28,7 @@ public class DatabaseTests
         string successFile = Write("Success", main.strSuccessfileStack);
         string failedFile = Write("Failed", failed);
 
+        File.Delete(StandIns.LogPath("DropboxDB"));
         DropBoxSQLInsertion insertion = new DropBoxSQLInsertion();
         try
         {

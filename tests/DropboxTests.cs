@@ -94,6 +94,7 @@ public class DropboxTests
     {
         DDCDropBoxMain main = new DDCDropBoxMain();
         string error = string.Empty;
+        File.Delete(StandIns.LogPath(string.Empty));
 
         Assert.False(main.ValidateDropBoxApp(StandIns.Token, ref error));
         Assert.Null(main.ConnectDropBoxApp(StandIns.Token));

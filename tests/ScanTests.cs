@@ -107,6 +107,7 @@ public class ScanTests
     {
         Profile profile = StandIns.NewProfile(s.Folder("token", "payroll.txt", Payroll));
         DDCDropBoxMain main = new DDCDropBoxMain { strTemplateID = s.TemplateId };
+        File.Delete(StandIns.LogPath(string.Empty));
 
         main.ClassificationStartWithParallelTasking(StandIns.Connect("wrong-token"), StandIns.Server, true, profile, new DDEngine.DataDiscovery(profile), new List<string> { "/token" }, "wrong-token");
 

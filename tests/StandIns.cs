@@ -131,10 +131,14 @@ public sealed class StandIns : IDisposable
         }
     }
 
+    public static string LogPath(string name)
+    {
+        return Path.Combine(Bin, "Logs", "DropBoxLog_" + name + ".txt");
+    }
+
     public static string Log(string name)
     {
-        string path = Path.Combine(Bin, "Logs", "DropBoxLog_" + name + ".txt");
-        return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
+        return File.Exists(LogPath(name)) ? File.ReadAllText(LogPath(name)) : string.Empty;
     }
 
     /// <summary>
