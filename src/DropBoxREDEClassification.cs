@@ -841,9 +841,8 @@ namespace DDCDropBox
                                                 catch (Exception ex)
                                                 {
 
-                                                    // @FilePath is added only on this path, so the
-                                                    // update further down builds its own parameters and
-                                                    // does not reuse this list.
+                                                    // The update further down builds its own
+                                                    // parameters and does not reuse this list.
                                                     ContentParameters.Add(new SqlParameter("@FilePath", filePath));
                                                     string deleteQuery = "delete from [tblDropBoxSensitiveData] where FilePath = @FilePath and ClassificationType in (" + Content + ")";
                                                     ExecuteCommand(deleteQuery, ContentParameters.ToArray());
@@ -998,10 +997,12 @@ namespace DDCDropBox
                                                 {
                                                     if (lTaggingOut.TagIntoFile(rest, DBFileDetails, tag2, tagCompliance, strCounts, finalTag4String))
                                                     {
-                                                        // The row keeps its file path but loses its
-                                                        // classification type. The totals are replaced with
-                                                        // the recalculated RLT, COUNT1 and MVT.
-                                                        string strcommand = "update [tblDropBoxSensitiveData] set ClassificationType='' , PropertyValue = @PropertyValue, ReservedInt1=@ReservedInt1, ReservedInt2=@ReservedInt2 where FilePath = @FilePath";
+                                                        // The removed content types' rows are deleted. The
+                                                        // kept rows' totals are replaced with the
+                                                        // recalculated RLT, COUNT1 and MVT.
+                                                        ContentParameters.Add(new SqlParameter("@FilePath", filePath));
+                                                        ExecuteCommand("delete from [tblDropBoxSensitiveData] where FilePath = @FilePath and ClassificationType in (" + Content + ")", ContentParameters.ToArray());
+                                                        string strcommand = "update [tblDropBoxSensitiveData] set PropertyValue = @PropertyValue, ReservedInt1=@ReservedInt1, ReservedInt2=@ReservedInt2 where FilePath = @FilePath";
                                                         ExecuteCommand(strcommand, new SqlParameter("@PropertyValue", RLT.ToString()), new SqlParameter("@ReservedInt1", COUNT1), new SqlParameter("@ReservedInt2", MVT), new SqlParameter("@FilePath", filePath));
 
                                                         WriteErrorLog("DropBox-Declassification", "Compleated");
