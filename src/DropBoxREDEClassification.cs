@@ -224,7 +224,7 @@ namespace DDCDropBox
 
         public string GetFileLastModifyTime(Chilkat.Rest rest, string strFilePath, string lAuthenticationString)
         {
-            string strLastModifyTime = string.Empty;
+            string strLastModifyTime = null;
             bool success;
             try
             {
@@ -233,7 +233,7 @@ namespace DDCDropBox
                 success = rest.Connect("api.dropboxapi.com", 443, true, true);
                 if (!success)
                 {
-                    return string.Empty;
+                    return null;
                 }
                 JsonObject json = new JsonObject();
                 json.UpdateString("path", strFilePath);
@@ -251,13 +251,14 @@ namespace DDCDropBox
                 string strRestResponse = rest.FullRequestString("POST", "/2/files/get_metadata", json.Emit());
                 if (rest.LastMethodSuccess != true)
                 {
-                    return string.Empty;
+                    return null;
                 }
 
-                // When using the Dropox API, a success status code of 200 is normal.
+                // When using the Dropox API, a success status code of 200 is normal. Only a 409
+                // path error tells that the object is not there.
                 if (rest.ResponseStatusCode != 200)
                 {
-                    return string.Empty;
+                    return rest.ResponseStatusCode == 409 ? string.Empty : null;
                 }
                 dynamic responseData = JObject.Parse(strRestResponse);
                 string LastModifyTime = responseData.server_modified;
@@ -271,8 +272,8 @@ namespace DDCDropBox
             {
 
             }
-            // An empty string means the call failed or the object was not found. The caller treats
-            // it as "object could not be found".
+            // An empty string means the object was not found, and the caller treats it as "object
+            // could not be found". Null means the lookup itself failed.
             return strLastModifyTime;
         }
         /// <summary>
@@ -503,10 +504,10 @@ namespace DDCDropBox
                                                     DBFileDetails = DBDMain.ProcessValidFile_Main(Profilematch, Dd, client, DBFileDetails, DropBoxClientID);
                                                     string strTagCompliance = Profilematch.ProfileChecksum.ToString();
                                                     string strTagTime = GetFileLastModifyTime(rest, filePath, DropBoxClientID);
-                                                    // A failed metadata lookup is treated as a missing
-                                                    // object. Its sensitive-data rows are deleted and a
-                                                    // Low error is recorded.
-                                                    if (string.IsNullOrEmpty(strTagTime) || strTagTime == "")
+                                                    // A missing object has its sensitive-data rows
+                                                    // deleted and a Low error recorded. A failed lookup
+                                                    // (null) leaves the file as it is.
+                                                    if (strTagTime == "")
                                                     {
                                                         // The quote-doubled path is used only for the error
                                                         // record. The delete itself uses a parameter and the

@@ -92,6 +92,25 @@ public class DatabaseTests
         Assert.DoesNotContain("update [tblDropBoxSensitiveData] set ClassificationType=''", s.JournalText());
     }
 
+    [Fact]
+    public void ReclassifyLookupTellsAFailedConnectionFromAMissingFile()
+    {
+        DropBoxREDEClassification rede = new DropBoxREDEClassification();
+        Chilkat.Rest rest = StandIns.Connect();
+        Assert.Equal("", rede.GetFileLastModifyTime(rest, "/rede/missing.txt", StandIns.Token));
+        Assert.NotEqual("", rede.GetFileLastModifyTime(rest, "/rede/missing.txt", "expired-token"));
+        string baseUrl = Environment.GetEnvironmentVariable(Chilkat.Rest.BaseUrlSetting);
+        Environment.SetEnvironmentVariable(Chilkat.Rest.BaseUrlSetting, "http://127.0.0.1:1");
+        try
+        {
+            Assert.NotEqual("", rede.GetFileLastModifyTime(rest, "/rede/missing.txt", StandIns.Token));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(Chilkat.Rest.BaseUrlSetting, baseUrl);
+        }
+    }
+
     private static string Write(string kind, string records)
     {
         Directory.CreateDirectory(Path.Combine(Cache, kind));
