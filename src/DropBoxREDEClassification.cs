@@ -509,14 +509,10 @@ namespace DDCDropBox
                                                     // (null) leaves the file as it is.
                                                     if (strTagTime == "")
                                                     {
-                                                        // The quote-doubled path is used only for the error
-                                                        // record. The delete itself uses a parameter and the
-                                                        // raw path.
-                                                        string TempFilePath = filePath.Replace("'", "''");
                                                         string deleteQuery = @"DELETE FROM [tblDropBoxSensitiveData]
                                                                 WHERE FilePath = @FilePath";
                                                         ExecuteCommand(deleteQuery, new SqlParameter("@FilePath", filePath));
-                                                        ErrorReport(ProfileID, DBFileDetails.strServerName, DBFileDetails.strFileName, DBFileDetails.strFolderName, TempFilePath, DBFileDetails.strFileID.ToString(), "Could not reclassify: Object could not be found", "Low");
+                                                        ErrorReport(ProfileID, DBFileDetails.strServerName, DBFileDetails.strFileName, DBFileDetails.strFolderName, filePath, DBFileDetails.strFileID.ToString(), "Could not reclassify: Object could not be found", "Low");
                                                     }
                                                     else if (!string.IsNullOrEmpty(DBFileDetails.strFilePath) && !string.IsNullOrEmpty(DBFileDetails.strTagSting) && !string.IsNullOrEmpty(DBFileDetails.strTagCompliance)
                                                          && !string.IsNullOrEmpty(DBFileDetails.strDBTag) && !string.IsNullOrEmpty(strTagCompliance) && !string.IsNullOrEmpty(strTagTime))
