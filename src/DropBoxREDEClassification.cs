@@ -572,8 +572,7 @@ namespace DDCDropBox
                                     }
                                     catch (Exception ex)
                                     {
-                                       
-                                           
+                                        WriteErrorLog("DropBox-Reclassification", "Error " + ex.Message.ToString());
                                     }
                                 }
                             }
@@ -1013,7 +1012,7 @@ namespace DDCDropBox
                         }
                         catch (Exception ex)
                         {
-
+                            WriteErrorLog("DropBox-Declassification", "Error " + ex.Message.ToString());
                         }
                     }
                 }
