@@ -452,6 +452,17 @@ namespace DDCDropBox
                         log.LogFile(FileOrFolderorObject + " path : " + responseJson.StringOf("entries[i].path_lower"), "");
 
                         i = i + 1;
+
+                        //  A listing longer than one page continues with the cursor of the last page.
+                        if (i == n && responseJson.BoolOf("has_more"))
+                        {
+                            jsonbodyObj = new Chilkat.JsonObject();
+                            jsonbodyObj.AppendString("cursor", responseJson.StringOf("cursor"));
+                            responseJson = new Chilkat.JsonObject();
+                            responseJson.Load(restInstance.FullRequestString("POST", "/2/files/list_folder/continue", jsonbodyObj.Emit()));
+                            n = responseJson.SizeOfArray("entries");
+                            i = 0;
+                        }
                     }
 
                 }
@@ -1368,6 +1379,17 @@ namespace DDCDropBox
                         }
 
                         i = i + 1;
+
+                        //  A listing longer than one page continues with the cursor of the last page.
+                        if (i == n && responseJson.BoolOf("has_more"))
+                        {
+                            jsonbodyObj = new Chilkat.JsonObject();
+                            jsonbodyObj.AppendString("cursor", responseJson.StringOf("cursor"));
+                            responseJson = new Chilkat.JsonObject();
+                            responseJson.Load(rest.FullRequestString("POST", "/2/files/list_folder/continue", jsonbodyObj.Emit()));
+                            n = responseJson.SizeOfArray("entries");
+                            i = 0;
+                        }
                     }
 
                 }

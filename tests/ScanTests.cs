@@ -42,6 +42,21 @@ public class ScanTests
     }
 
     [Fact]
+    public void ScanFollowsTheListingCursorPastTheFirstPage()
+    {
+        Profile profile = StandIns.NewProfile(s.Folder("paged", "a.txt", "x", "b.txt", "x", "c.txt", Payroll));
+        s.Dropbox.PageSize = 2;
+        try
+        {
+            Assert.Contains("<fp>/paged/c.txt</fp>", s.Scan(profile).strSuccessfileStack);
+        }
+        finally
+        {
+            s.Dropbox.PageSize = 2000;
+        }
+    }
+
+    [Fact]
     public void RescanRuleClassifiesAgainWhenTheFileIsModifiedOrTheProfileChecksumRises()
     {
         Profile profile = StandIns.NewProfile(s.Folder("rescan", "payroll.txt", Payroll));

@@ -29,6 +29,7 @@ public sealed class StandIns : IDisposable
     public readonly string Journal;
     public readonly string TemplateId;
     private readonly DropboxServer dropbox;
+    public DropboxServer Dropbox { get { return dropbox; } }
     private readonly TdsServer sql;
 
     public StandIns()

@@ -93,6 +93,12 @@ namespace Chilkat
             return value.Type == JTokenType.String ? (string)value.Value : value.ToString(Formatting.None);
         }
 
+        public bool BoolOf(string jsonPath)
+        {
+            JValue value = Find(jsonPath) as JValue;
+            return value != null && value.Type == JTokenType.Boolean && (bool)value.Value;
+        }
+
         public int IntOf(string jsonPath)
         {
             JValue value = Find(jsonPath) as JValue;

@@ -58,6 +58,9 @@ namespace DropboxStandIn
 
         public int Port { get; private set; }
 
+        // The most entries one list_folder or list_folder/continue answer holds; the rest follow by cursor.
+        public int PageSize { get; set; } = 2000;
+
         public void Start()
         {
             for (int attempt = 0; ; attempt++)
@@ -125,6 +128,7 @@ namespace DropboxStandIn
             switch (endpoint)
             {
                 case "/2/files/list_folder": handler = ListFolder; break;
+                case "/2/files/list_folder/continue": handler = ListFolder; break;
                 case "/2/files/get_metadata": handler = GetMetadata; break;
                 case "/2/files/download": handler = (c, a) => Download(c, a, false); break;
                 case "/2/files/export": handler = (c, a) => Download(c, a, true); break;
@@ -173,21 +177,28 @@ namespace DropboxStandIn
 
         // ---- files ----
 
+        // list_folder, or list_folder/continue with a cursor "cursor:<offset>:<folder>" from an earlier page.
         private bool ListFolder(HttpListenerContext context, JObject arg)
         {
+            int offset = 0;
+            string[] cursor = ((string)arg["cursor"] ?? "").Split(new[] { ':' }, 3);
+            if (arg["cursor"] != null && (cursor.Length < 3 || !int.TryParse(cursor[1], out offset)))
+                return Text(context, 400, "Error in call to API function \"files/list_folder/continue\": Invalid \"cursor\" parameter");
+            if (arg["cursor"] != null) arg = new JObject { { "path", cursor[2] } };
             Entry folder = Resolve(context, arg);
             if (folder == null) return false;
             if (!folder.IsFolder) return Json(context, 409, PathError("not_folder"));
             JArray entries = new JArray();
-            IEnumerable<string> names = Directory.GetFileSystemEntries(folder.FullPath)
+            List<string> names = Directory.GetFileSystemEntries(folder.FullPath)
                 .Select(Path.GetFileName)
-                .OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ThenBy(n => n, StringComparer.Ordinal);
-            foreach (string name in names)
+                .OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ThenBy(n => n, StringComparer.Ordinal).ToList();
+            foreach (string name in names.Skip(offset).Take(PageSize))
             {
                 string full = Path.Combine(folder.FullPath, name);
                 entries.Add(Metadata(new Entry { FullPath = full, Display = folder.Display + "/" + name, IsFolder = Directory.Exists(full) }));
             }
-            return Json(context, 200, new JObject { { "entries", entries }, { "cursor", "cursor:" + folder.Lower }, { "has_more", false } });
+            int next = Math.Min(offset + PageSize, names.Count);
+            return Json(context, 200, new JObject { { "entries", entries }, { "cursor", "cursor:" + next + ":" + folder.Lower }, { "has_more", next < names.Count } });
         }
 
         private bool GetMetadata(HttpListenerContext context, JObject arg)
