@@ -667,6 +667,7 @@ namespace DDCDropBox
                 using (var response = dbx.Files.DownloadAsync(objDropBoxFileDetail.strFilePath))
                 using (var contentTask = response.Result.GetContentAsStreamAsync())
                 {
+                    contentTask.Wait();
                     if (contentTask.IsCompleted)
                     {
                         contentTask.Result.CopyTo(fileStream);
