@@ -664,8 +664,8 @@ namespace DDCDropBox
             {
                 // read the complete document in to memory, it is used for
                 // content extraction of the file.
-                using (var response = dbx.Files.DownloadAsync(objDropBoxFileDetail.strFilePath))
-                using (var contentTask = response.Result.GetContentAsStreamAsync())
+                using (var response = dbx.Files.DownloadAsync(objDropBoxFileDetail.strFilePath).Result)
+                using (var contentTask = response.GetContentAsStreamAsync())
                 {
                     contentTask.Wait();
                     if (contentTask.IsCompleted)
