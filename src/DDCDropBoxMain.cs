@@ -1666,7 +1666,7 @@ namespace DDCDropBox
             catch (Exception e)
             {
                 log.LogFile("Error in Processing Selected File Main, Entity: " + objDropBoxFileDetail.strFilePath + ". Error: " + e.Message.ToString(), m_ProfileName);
-                objDropBoxFileDetail.bIsSuccess = true;
+                objDropBoxFileDetail.bIsSuccess = false;
                 objDropBoxFileDetail.strErrorMessage = e.Message;
             }
             finally
