@@ -637,7 +637,7 @@ namespace DDCDropBox
                 {
                     objDropBoxFileDetail = new DropBoxFileDetail();
                 }
-                objDropBoxFileDetail.bIsSuccess = true;
+                objDropBoxFileDetail.bIsSuccess = false;
                 objDropBoxFileDetail.strErrorMessage = e.Message.ToString();
             }
 
