@@ -279,7 +279,7 @@ namespace DDCDropBox
                     if (currentStatus != true)
                     {
                         log.LogFile("Error: ConnectDropBoxApp " + restInstance.LastErrorText, "");
-                        return restInstance;
+                        return null;
                     }
 
                     restInstance.AddHeader("Content-Type", "application/json");
