@@ -249,9 +249,18 @@ namespace DDCDropBox
             // template again, so the two must stay in step.
             json.UpdateString("name", "LAS Tag");
             json.UpdateString("description", "These properties describe how confidential this file or folder is.");
-            json.UpdateString("fields[0].name", "Sysazo Policy");
+            json.UpdateString("fields[0].name", "SysazoTag1");
             json.UpdateString("fields[0].description", "This is the security policy of the file or folder described.\r\nPolicies can be Confidential, Public or Internal.");
             json.UpdateString("fields[0].type", "string");
+            json.UpdateString("fields[1].name", "SysazoTag2");
+            json.UpdateString("fields[1].description", "This is the security policy(B) of the file.");
+            json.UpdateString("fields[1].type", "string");
+            json.UpdateString("fields[2].name", "SysazoTag3");
+            json.UpdateString("fields[2].description", "This is the security policy(c) of the file.");
+            json.UpdateString("fields[2].type", "string");
+            json.UpdateString("fields[3].name", "SysazoTag4");
+            json.UpdateString("fields[3].description", "This is the security policy(D) of the file.");
+            json.UpdateString("fields[3].type", "string");
 
             rest.AddHeader("Content-Type", "application/json");
 

@@ -335,6 +335,8 @@ namespace DropboxStandIn
                         error = TemplateNotFound(id);
                     else if (list.Any(g => g.TemplateId == id) || added.Take(i).Any(g => g.TemplateId == id))
                         error = Error("property_group_already_exists/...", new JObject { { ".tag", "property_group_already_exists" } });
+                    else if (!Fits(id, added[i].Fields.Select(f => f.Key)))
+                        error = DoesNotFitTemplate();
                 }
                 if (error == null)
                 {
@@ -351,6 +353,9 @@ namespace DropboxStandIn
             Entry entry = Resolve(context, arg);
             if (entry == null) return false;
             JArray updates = arg["update_property_groups"] as JArray ?? new JArray();
+            bool fits;
+            lock (sync) fits = updates.All(u => Fits((string)u["template_id"], (u["add_or_update_fields"] as JArray ?? new JArray()).Select(f => (string)f["name"])));
+            if (!fits) return Json(context, 409, DoesNotFitTemplate());
             bool found = true;
             lock (sync)
             {
@@ -384,6 +389,19 @@ namespace DropboxStandIn
                     { "property_group_lookup", new JObject { { ".tag", "property_group_not_found" } } }
                 }));
             return Send(context, 200, "application/json", Encoding.UTF8.GetBytes("null"));
+        }
+
+        // Whether the template (when known) defines every field name given, as Dropbox requires.
+        private bool Fits(string templateId, IEnumerable<string> names)
+        {
+            Template template;
+            return templateId == null || !templates.TryGetValue(templateId, out template)
+                || names.All(n => template.Fields.Any(t => (string)t["name"] == n));
+        }
+
+        private static JObject DoesNotFitTemplate()
+        {
+            return Error("does_not_fit_template/...", new JObject { { ".tag", "does_not_fit_template" } });
         }
 
         // ---- helpers ----
