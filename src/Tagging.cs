@@ -321,6 +321,7 @@ namespace DDCDropBox
                 }
 
                 rest.AddHeader("Authorization", "Bearer " + strAccessToken);
+                rest.AddHeader("Content-Type", "application/json");
 
                 Chilkat.JsonObject json = new Chilkat.JsonObject();
 

@@ -160,6 +160,13 @@ namespace DropboxStandIn
             {
                 using (StreamReader reader = new StreamReader(request.InputStream, new UTF8Encoding(false)))
                     argText = reader.ReadToEnd();
+                // A JSON argument must come with a JSON Content-Type; an empty body needs none.
+                string type = request.ContentType ?? "";
+                if (argText.Length > 0 && type.Split(';')[0].Trim() != "application/json")
+                {
+                    Text(context, 400, "Error in call to API function \"" + endpoint.Substring(3) + "\": Bad HTTP \"Content-Type\" header: \"" + type + "\".  Expecting one of \"application/json\", \"application/json; charset=utf-8\".");
+                    return;
+                }
             }
 
             JObject arg;
