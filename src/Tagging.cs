@@ -75,15 +75,14 @@ namespace DDCDropBox
                     json.EmitSb(sbRequestBody1);
 
                     Chilkat.StringBuilder sbResponseBody1 = new Chilkat.StringBuilder();
-                    bSucess = rest.FullRequestSb("POST", "/2/file_properties/properties/update", sbRequestBody1, sbResponseBody1);
+                    bSucess = rest.FullRequestSb("POST", "/2/file_properties/properties/update", sbRequestBody1, sbResponseBody1) && rest.ResponseStatusCode < 400;
                 }
             }
             catch (Exception ex)
             {
             }
 
-            // True only when the last request sent returned success at the transport level. A
-            // rejected update can still report true, because the response body is not checked.
+            // True only when the add succeeded, or else the update was sent and not rejected.
             return bSucess;
         }
 

@@ -86,6 +86,7 @@ public class DropboxTests
             Assert.True(tagging.TagIntoFile(StandIns.Connect(), detail, "5", "6", "7", "8"));
             Assert.Equal(new[] { "5", "6", "7", "8" }, s.Tags("/tag/a.txt").Values);
             Assert.Equal("5", new DDCDropBoxMain().GetTagFromFile(StandIns.Connect(), detail)["SysazoTag1"]);
+            Assert.False(tagging.TagIntoFile(StandIns.Connect(), new DropBoxFileDetail { strFilePath = "/tag/gone.txt", strTemplateID = s.TemplateId }, "1", "2", "3", "4"));
         }
     }
 
