@@ -359,6 +359,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
+                log.LogFile("Error : " + ex.Message.ToString());
             }
             return strTemplateID;
         }
@@ -436,7 +437,7 @@ namespace DDCDropBox
 
             // This is a plain substring match on the whole response, so "LAS Tag" anywhere in it
             // counts as a match.
-            if(strResponse.Contains("LAS Tag"))
+            if(strResponse != null && strResponse.Contains("LAS Tag"))
             {
                 bSucess = true;
             }
