@@ -956,10 +956,11 @@ namespace DDCDropBox
 
 
                     rest.AddHeader("Authorization", "Bearer " + strAccessToken);
+                    rest.AddHeader("Content-Type", "application/json");
 
                     Chilkat.JsonObject jsonReqBody = new Chilkat.JsonObject();
 
-                    //  Pass an empty JSON request body, with NO Content-Type header.
+                    //  Pass an empty JSON request body.
                     //  Send the HTTP POST and return the response body in string S.
                     string s = rest.FullRequestString("POST", "/2/file_properties/templates/list_for_user", jsonReqBody.Emit());
 
