@@ -1,6 +1,7 @@
 // A stand-in for the central SQL Server of the DDCDropBox module, which cannot run here. It speaks
 // just enough TDS 7.4 for what the module does and interprets no T-SQL. This file reads the table
-// definitions (names and columns) out of the CREATE TABLE script the server is started with.
+// definitions (names and columns) out of the CREATE TABLE script the server is started with, and
+// out of the CREATE TABLE batches it is sent.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -30,8 +31,14 @@ namespace SqlServerStandIn
         // separated by GO. Anything other than CREATE TABLE is ignored.
         public static Dictionary<string, Table> Load(string path)
         {
+            return Parse(File.ReadAllText(path));
+        }
+
+        // The same for the text of a script or of one batch.
+        public static Dictionary<string, Table> Parse(string script)
+        {
             var tables = new Dictionary<string, Table>(StringComparer.OrdinalIgnoreCase);
-            string text = Regex.Replace(File.ReadAllText(path), @"--[^\n]*", "");
+            string text = Regex.Replace(script, @"--[^\n]*", "");
             foreach (string batch in Regex.Split(text, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
             {
                 Match m = Regex.Match(batch, @"CREATE\s+TABLE\s+([^\s(]+)\s*\((.*)\)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -41,7 +48,7 @@ namespace SqlServerStandIn
                 foreach (string definition in SplitTopLevel(m.Groups[2].Value))
                 {
                     Match c = Regex.Match(definition.Trim(),
-                        @"^\[?(\w+)\]?\s+\[?(\w+)\]?\s*(?:\(\s*(\w+)[^)]*\))?(.*)$", RegexOptions.Singleline);
+                        @"^\[?(\w+)\]?\s*\[?(\w+)\]?\s*(?:\(\s*(\w+)[^)]*\))?(.*)$", RegexOptions.Singleline);
                     if (!c.Success || Regex.IsMatch(c.Groups[1].Value, "^(CONSTRAINT|PRIMARY|UNIQUE|INDEX|FOREIGN|CHECK)$", RegexOptions.IgnoreCase))
                         continue;
                     string length = c.Groups[3].Value;

@@ -1,8 +1,11 @@
 // A stand-in for the central SQL Server of the DDCDropBox module, which cannot run here. It speaks
 // just enough TDS 7.4 (no TLS) for what the module does through System.Data.SqlClient: login,
-// SQL batches, sp_executesql RPCs and SqlBulkCopy. It interprets no T-SQL: every batch, RPC and
-// bulk load is appended to a journal file, SELECT COUNT(*) FROM <table> is answered from the
-// schema and the rows bulk-loaded so far, and everything else is answered with DONE.
+// SQL batches, sp_executesql RPCs and SqlBulkCopy. It interprets almost no T-SQL: every batch, RPC
+// and bulk load is appended to a journal file, SELECT COUNT(*) FROM <table> is answered from the
+// schema and the rows bulk-loaded so far, a CREATE TABLE adds its table when it is missing, a
+// statement naming a missing table (FROM, INTO, UPDATE) or a missing column in an INSERT column
+// list is refused with error 208 or 207 as a real server refuses it, and everything else is
+// answered with DONE.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -27,6 +30,8 @@ namespace SqlServerStandIn
             @"select\s+@@trancount.*?FMTONLY\s+ON\s+select\s+\*\s+from\s+(.+?)\s+SET\s+FMTONLY\s+OFF",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
         static readonly Regex InsertBulk = new Regex(@"^\s*insert\s+bulk\s+([^\s(]+)", RegexOptions.IgnoreCase);
+        static readonly Regex TableReference = new Regex(
+            @"\b(from|into|update)\s+([\w\[\]\.]+)(?:\s*\(([^)]*)\))?", RegexOptions.IgnoreCase);
 
         readonly Dictionary<string, Table> tables;
         readonly string journalPath;
@@ -231,7 +236,36 @@ namespace SqlServerStandIn
             m = InsertBulk.Match(sql);
             if (m.Success)
                 bulkTable = FindTable(m.Groups[1].Value);
-            return answer.Done(0xFD, 0, 0, 0).ToArray();
+            lock (tables)
+                foreach (Table created in Schema.Parse(sql).Values)
+                    if (!tables.ContainsKey(created.Name))
+                        tables[created.Name] = created;
+            return Refusal(sql) ?? answer.Done(0xFD, 0, 0, 0).ToArray();
+        }
+
+        // Error 208 for a table that the statement names after FROM, INTO or UPDATE and the
+        // database lacks (system views aside), 207 for a column of an INSERT column list that its
+        // table lacks; null when neither. String literals are left out of the search.
+        byte[] Refusal(string sql)
+        {
+            string code = Regex.Replace(sql, @"N?'(?:[^']|'')*'", "''");
+            foreach (Match m in TableReference.Matches(code))
+            {
+                if (Regex.IsMatch(m.Groups[2].Value, @"^(\[?dbo\]?\.)?\[?sys", RegexOptions.IgnoreCase))
+                    continue;
+                Table table = FindTable(m.Groups[2].Value);
+                if (table == null)
+                    return InvalidObject(m.Groups[2].Value);
+                if (!m.Groups[1].Value.Equals("into", StringComparison.OrdinalIgnoreCase))
+                    continue;
+                foreach (string column in m.Groups[3].Value.Split(','))
+                {
+                    string name = Schema.BareName(column);
+                    if (name.Length > 0 && !table.Columns.Exists(c => c.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
+                        return Error(207, "Invalid column name '" + name + "'.");
+                }
+            }
+            return null;
         }
 
         // SqlBulkCopy's first query: "select @@trancount; SET FMTONLY ON select * from [t] SET FMTONLY OFF
@@ -262,8 +296,13 @@ namespace SqlServerStandIn
         // ERROR 208 (class 16, so SqlClient raises SqlException) followed by DONE with the error flag.
         static byte[] InvalidObject(string name)
         {
-            var error = new Tokens().Int(208).Byte(1).Byte(16)
-                .UsVarChar("Invalid object name '" + Schema.BareName(name) + "'.")
+            return Error(208, "Invalid object name '" + Schema.BareName(name) + "'.");
+        }
+
+        static byte[] Error(int number, string message)
+        {
+            var error = new Tokens().Int(number).Byte(1).Byte(16)
+                .UsVarChar(message)
                 .BVarChar("SQL Server stand-in").BVarChar("").Int(1);
             return new Tokens().Token(0xAA, error).Done(0xFD, 0x02, 0xC1, 0).ToArray();
         }
@@ -286,18 +325,19 @@ namespace SqlServerStandIn
             r.UShort();   // option flags
             bool executeSql = procedure.EndsWith("sp_executesql", StringComparison.OrdinalIgnoreCase);
             var text = new StringBuilder(executeSql ? "" : "EXEC " + procedure + "\n");
+            string statement = string.Empty;
             for (int index = 0; r.More; index++)
             {
                 string name = r.Unicode(r.Byte());
                 r.Byte();   // status
                 object value = r.Value(r.TypeInfo());
                 if (executeSql && index == 0)
-                    text.Append(value).Append('\n');
+                    text.Append(statement = Convert.ToString(value)).Append('\n');
                 else if (!executeSql || index > 1)
                     text.Append(name).Append(" = ").Append(Format(value)).Append('\n');
             }
             Journal("RPC", text.ToString());
-            return new Tokens().Done(0xFE, 0x10, 0xE0, 1).ToArray();
+            return Refusal(statement) ?? new Tokens().Done(0xFE, 0x10, 0xE0, 1).ToArray();
         }
 
         // BULK LOAD: COLMETADATA as SqlClient sends it, ROW tokens, DONE. The rows are kept under
@@ -349,7 +389,8 @@ namespace SqlServerStandIn
         Table FindTable(string name)
         {
             Table table;
-            return tables.TryGetValue(Schema.BareName(name), out table) ? table : null;
+            lock (tables)
+                return tables.TryGetValue(Schema.BareName(name), out table) ? table : null;
         }
 
         static string Format(object value)
