@@ -91,6 +91,7 @@ namespace DDCDropBox
 
                 if (m_bIsCentralSQLRunning)
                 {
+                    CreateDestinationDB();
                     m_bIsODSuccessTableExist = CheckTableExistance(m_ObjSqlConnection, "tblDropBoxSensitiveData");
                     m_bIsODFailedTableExist = CheckTableExistance(m_ObjSqlConnection, "tblDropBoxErrorInfo");
                 }
@@ -993,14 +994,14 @@ namespace DDCDropBox
                                 string sqlCreateTableQry = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + TableName + "' AND uid = 1 ) \r\n" +
                                 "BEGIN \r\n" +
                                 "CREATE TABLE [dbo].[" + TableName + "] ([Id] [int] IDENTITY(1,1) NOT NULL, \r\n" +
-                                " [_When][datetime] NULL,     [CentralAdminURL]  [nvarchar](256) NULL,      [ClassificationType]  [nvarchar](256) NULL,    [PropertyValue]  [nvarchar](2048) NULL,    [DataOwner] [nvarchar](256) NULL,    [InsertionTime]  [datetime] NULL,     [Confidence]  [nvarchar](50) NULL,    [ProfileId] [int] NULL, \r\n" +
-                                " [LastAccessTime]  [datetime] NULL,     [AbsolutePath]  [nvarchar](max) NULL,    [ListItemName]  [nvarchar](256) NULL,    [ListItemId] [int] NULL, \r\n" +
+                                " [_When][datetime] NULL,     [ServerName]  [nvarchar](256) NULL,      [ClassificationType]  [nvarchar](256) NULL,    [PropertyValue]  [nvarchar](2048) NULL,    [DataOwner] [nvarchar](256) NULL,    [InsertionTime]  [datetime] NULL,     [Confidence]  [nvarchar](50) NULL,    [ProfileId] [int] NULL, \r\n" +
+                                " [LastAccessTime]  [datetime] NULL,     [FilePath]  [nvarchar](2048) NULL,    [FileName]  [nvarchar](256) NULL,    [FileNameId] [int] NULL,    [FolderName] [nvarchar](256) NULL, \r\n" +
                                 " [SiteCollectionURL]  [nvarchar](256) NULL,    [WebURL] nvarchar(1024) NULL ,   [ListName] nvarchar(256) NULL ,   [ObjectType] nvarchar(256) NULL ,   [ObjectName] nvarchar(256) NULL ,   [ReservedStr1] nvarchar(2048) NULL ,   [ReservedStr2] nvarchar(max) NULL ,   [ReservedInt1] int NULL ,   [ReservedInt2] int NULL ,   [ReservedDateTime] datetime NULL , CONSTRAINT [PK_" + TableName + "] PRIMARY KEY CLUSTERED \r\n" +
                                 "( \r\n" +
                                 "[Id] ASC \r\n" +
                                 ") WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = ON, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) \r\n" +
                                 ") \r\n" +
-                                "CREATE NONCLUSTERED INDEX IX_tblDropBoxSensitiveData_ListItemId ON tblDropBoxSensitiveData ([ListItemId]) \r\n" +
+                                "CREATE NONCLUSTERED INDEX IX_tblDropBoxSensitiveData_FileNameId ON tblDropBoxSensitiveData ([FileNameId]) \r\n" +
                                 "CREATE NONCLUSTERED INDEX IX_tblDropBoxSensitiveData_ClassificationType ON tblDropBoxSensitiveData ([ClassificationType]) \r\n" +
                                 "CREATE NONCLUSTERED INDEX IX_tblDropBoxSensitiveData_SiteCollection ON tblDropBoxSensitiveData ([SiteCollectionURL]) \r\n" +
                                 "CREATE NONCLUSTERED INDEX IX_tblDropBoxSensitiveData_WebURL ON tblDropBoxSensitiveData ([WebURL]) \r\n" +
@@ -1014,7 +1015,7 @@ namespace DDCDropBox
                                 Exception ex = inner;
                             }
 
-                            TableName = "tblODErrorInfo";
+                            TableName = "tblDropBoxErrorInfo";
 
                             try
                             {
@@ -1022,20 +1023,21 @@ namespace DDCDropBox
                                 "BEGIN \r\n" +
                                 "CREATE TABLE [" + TableName + "] ([Id] [int] IDENTITY(1,1) NOT NULL, \r\n" +
                                 "[ProfileId] [int] NULL, \r\n" +
-                                "[CentralAdminURL]  [nvarchar](256) NULL, " +
+                                "[ServerName]  [nvarchar](256) NULL, " +
                                 "    [ClassifierType] [nvarchar](50) NULL, \r\n" +
                                 "[AgentServer] [nvarchar](256) NULL, \r\n" +
-                                "[AbsolutePath] [nvarchar](max) NULL, \r\n" +
-                                "[ListItemName] [nvarchar](256) NULL, \r\n" +
-                                "[ListItemId] [int] NULL, \r\n" +
+                                "[FileName] [nvarchar](256) NULL, \r\n" +
+                                "[FolderPath] [nvarchar](2048) NULL, \r\n" +
+                                "[FilePath] [nvarchar](2048) NULL, \r\n" +
+                                "[FileNameId] [int] NULL, \r\n" +
                                 "[SiteCollectionURL]  [nvarchar](256) NULL, " +
                                 "  [WebURL]  [nvarchar](1024) NULL, " +
                                 "  [ListName]  [nvarchar](256) NULL, " +
                                 "  [ObjectType]  [nvarchar](256) NULL, " +
-                                "  [ObjectName]  [nvarchar](256) NULL, " +
                                 "  [ErrorMessage] [nvarchar](4000) NULL, \r\n" +
                                 "[ErrorTime] [datetime] NULL, \r\n" +
                                 "[Criticality] [nvarchar](50) NULL, \r\n" +
+                                "[FolderName] [nvarchar](256) NULL, \r\n" +
                                 "[ReservedInt1] [int] NULL, \r\n" +
                                 "[ReservedInt2] [int] NULL, \r\n" +
                                 "[ReservedStr1] [nvarchar](2048) NULL, \r\n" +
@@ -1045,10 +1047,10 @@ namespace DDCDropBox
                                 "[Id] ASC \r\n" +
                                 ") WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = ON, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) \r\n" +
                                 ") \r\n" +
-                                "CREATE NONCLUSTERED INDEX IX_tblODErrorInfo_ListItemId ON tblODErrorInfo ([ListItemId])" +
-                                "CREATE NONCLUSTERED INDEX IX_tblDropBoxSensitiveData_SiteCollection ON tblDropBoxSensitiveData ([SiteCollectionURL]) \r\n" +
-                                "CREATE NONCLUSTERED INDEX IX_tblDropBoxSensitiveData_WebURL ON tblDropBoxSensitiveData ([WebURL]) \r\n" +
-                                "CREATE NONCLUSTERED INDEX IX_tblODErrorInfo_ListName ON tblODErrorInfo ([ListName])" +
+                                "CREATE NONCLUSTERED INDEX IX_tblDropBoxErrorInfo_FileNameId ON tblDropBoxErrorInfo ([FileNameId])" +
+                                "CREATE NONCLUSTERED INDEX IX_tblDropBoxErrorInfo_SiteCollection ON tblDropBoxErrorInfo ([SiteCollectionURL]) \r\n" +
+                                "CREATE NONCLUSTERED INDEX IX_tblDropBoxErrorInfo_WebURL ON tblDropBoxErrorInfo ([WebURL]) \r\n" +
+                                "CREATE NONCLUSTERED INDEX IX_tblDropBoxErrorInfo_ListName ON tblDropBoxErrorInfo ([ListName])" +
                                 "END \r\n\r\n";
                                 mySqlCommand.CommandText = sqlCreateTableQryforErrorInfoTable;
                                 mySqlCommand.ExecuteNonQuery();
@@ -1060,13 +1062,13 @@ namespace DDCDropBox
 
                             try
                             {
-                                TableName = "SharePointServerDetails";
+                                TableName = "DropBoxServerDetails";
 
                                 string sqlCreateTableQryforExcludedList = " IF  NOT EXISTS (SELECT * FROM sys.tables WHERE name = N'" + TableName + "') " +
                                                                      "  begin CREATE TABLE [dbo].[" + TableName + "](" +
-                                                                     "   [SharePointServer] [nvarchar](1024) NOT NULL," +
+                                                                     "   [DropBoxServer] [nvarchar](1024) NOT NULL," +
                                                                      "  CONSTRAINT [PK_" + TableName + "] PRIMARY KEY CLUSTERED ( " +
-                                                                     "[SharePointServer] ASC " +
+                                                                     "[DropBoxServer] ASC " +
                                                                      ") WITH   " +
                                                                      "(PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) " +
                                                                      "  ON [PRIMARY]" +

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Threading;
 using DDCDropBox;
 using DDCDropBox.Controller;
+using SqlServerStandIn;
 using XMLManager;
 using Xunit;
 
@@ -53,6 +55,58 @@ public class DatabaseTests
         Thread.Sleep(2500);
         Assert.True(File.Exists(late));
         File.Delete(late);
+    }
+
+    [Fact]
+    public void ANewCentralDatabaseGetsTheTablesThatTheRecordsGoInto()
+    {
+        string success = Write("Success", Found("a.txt"));
+        string failed = Write("Failed", "<pfs><pi>7</pi><ct>NA</ct><as>NA</as><fp>/f/old.doc</fp><fni>0</fni><fop>f</fop><fn>old.doc</fn><obt>File</obt><em>x</em><et>x</et><cri>NA</cri><sn>dropbox.new</sn></pfs>");
+
+        string journal = Central(string.Empty, j => !File.Exists(success) && !File.Exists(failed));
+
+        Assert.Contains("@DropBoxServer = dropbox.new", journal);
+        Assert.Contains("FileName=old.doc; FolderPath=f; FilePath=/f/old.doc; FileNameId=0", journal);
+    }
+
+    /// <summary>
+    /// Runs the insertion against a central database of its own, started from the schema text,
+    /// until the condition on its journal holds; then stops it and returns the journal.
+    /// </summary>
+    private string Central(string schema, Func<string, bool> until)
+    {
+        string path = s.Root + "." + Guid.NewGuid().ToString("N");
+        File.WriteAllText(path + ".sql", schema);
+        string dbinfo = Path.Combine(StandIns.Bin, "dbinfo.dat");
+        string[] lines = File.ReadAllLines(dbinfo, Encoding.Unicode);
+        Func<string> journal = () => File.Exists(path + ".txt") ? File.ReadAllText(path + ".txt") : string.Empty;
+        using (TdsServer sql = new TdsServer(path + ".sql", path + ".txt", 0))
+        {
+            sql.Start();
+            string[] own = (string[])lines.Clone();
+            own[1] = "127.0.0.1," + sql.Port;
+            File.WriteAllLines(dbinfo, own, Encoding.Unicode);
+            DropBoxSQLInsertion insertion = new DropBoxSQLInsertion();
+            try
+            {
+                Assert.True(StandIns.WaitFor(() => { try { return until(journal()); } catch (IOException) { return false; } }));
+            }
+            finally
+            {
+                insertion.StopSQLInsertion();
+                Thread.Sleep(1500);
+                File.WriteAllLines(dbinfo, lines, Encoding.Unicode);
+            }
+        }
+        return journal();
+    }
+
+    /// <summary>
+    /// A success cache record of a file in folder f; folder is its FolderName element.
+    /// </summary>
+    private static string Found(string name, string folder = "<fon>f</fon>")
+    {
+        return "<pfs><sn>dropbox.new</sn><dao></dao><pi>7</pi><lmdt></lmdt><fn>" + name + "</fn><fp>/f/" + name + "</fp>" + folder + "<fni>3004</fni><ct>2026-12-13 10:11:12</ct><pnl>'SSN;</pnl><tnl>PII;</tnl><rlt>10</rlt><mvt>20</mvt><count>2</count></pfs>";
     }
 
     [Fact]
