@@ -466,10 +466,10 @@ namespace DDCDropBox
 
                             string strSharePointServer = string.Empty;
                             int rowCount = 0;
-                            mySqlCommand.CommandText = GetQuery(cacheFilePath, mySqlCommand, ref strSharePointServer);
                             try
                             {
-                                if (!string.IsNullOrEmpty(strSharePointServer))
+                                mySqlCommand.CommandText = GetQuery(cacheFilePath, mySqlCommand, ref strSharePointServer);
+                                if (!string.IsNullOrEmpty(strSharePointServer) && !string.IsNullOrEmpty(mySqlCommand.CommandText))
                                 {
                                     rowCount = mySqlCommand.ExecuteNonQuery();
                                 }
@@ -477,6 +477,7 @@ namespace DDCDropBox
                             catch (Exception ex)
                             {
                                 objErrorLogDropBox.LogFile("ExecuteNonQuery 1 Catch : Error : " + ex.Message, "DropboxDB");
+                                IsSuccess = false;
                             }
 
                             mySqlCommand.CommandText = @"if not Exists(select DropBoxServer from DropBoxServerDetails where DropBoxServer = @DropBoxServer)
@@ -507,9 +508,9 @@ namespace DDCDropBox
                                 {
                                     System.IO.File.Delete(cacheFilePath);
                                     objErrorLogDropBox.LogFile("Processed File Name : " + cacheFilePath, "DropboxDB");
-                                    IsSuccess = true;
                                 }
                             }
+                            IsSuccess = true;
 
                             GC.Collect();
                         }
@@ -542,7 +543,8 @@ namespace DDCDropBox
                     {
                         lock (_insertQueryWaitingList.Value)
                         {
-                            _insertQueryWaitingList.Value.Enqueue(fl.FullName);
+                            if (!_insertQueryWaitingList.Value.Contains(fl.FullName))
+                                _insertQueryWaitingList.Value.Enqueue(fl.FullName);
                         }
                     }
                     if (iEnumerateResidueDumpsCount > 30)
@@ -778,6 +780,7 @@ namespace DDCDropBox
                                 }
                                 catch
                                 {
+                                    throw;
                                 }
                             }
                         }
@@ -787,6 +790,7 @@ namespace DDCDropBox
             catch (Exception ex)
             {
                 objErrorLogDropBox.LogFile("Function Name : GetQuery , Error :" + ex.Message, "DropboxDB");
+                throw;
             }
             return strqry;
 
@@ -859,6 +863,7 @@ namespace DDCDropBox
             }
             catch (Exception)
             {
+                throw;
             }
             yield return strQuery;
 

@@ -69,6 +69,19 @@ public class DatabaseTests
         Assert.Contains("FileName=old.doc; FolderPath=f; FilePath=/f/old.doc; FileNameId=0", journal);
     }
 
+    [Fact]
+    public void ARecordThatCannotBeBuiltKeepsItsFileAndHoldsBackNoOther()
+    {
+        string broken = Write("Success", Found("broken.txt", string.Empty));
+        string next = Write("Success", Found("next.txt"));
+
+        Central(File.ReadAllText(Path.Combine(StandIns.Bin, "CentralSchema.sql")), j => !File.Exists(next));
+
+        bool kept = File.Exists(broken);
+        File.Delete(broken);
+        Assert.True(kept);
+    }
+
     /// <summary>
     /// Runs the insertion against a central database of its own, started from the schema text,
     /// until the condition on its journal holds; then stops it and returns the journal.
