@@ -644,33 +644,34 @@ namespace DDCDropBox
                         foreach (DataRow row in m_ODFailedDataTable.Rows)
                         {
                             dtrowcount++;
-                            int ProfileId = (int)row["ProfileId"];
-                            string MailPath = row["CentralAdminURL"].ToString();
+                            string ProfileId = row["ProfileId"].ToString();
+                            string ServerName = row["ServerName"].ToString();
                             string ClassificationType = row["ClassifierType"].ToString();
                             string AgentServer = row["AgentServer"].ToString();
-                            string AbsolutePath = row["AbsolutePath"].ToString();
-                            string ListItemID = row["ListItemName"].ToString();
-                            string ListItemid = row["ListItemId"].ToString();
+                            string FilePath = row["FilePath"].ToString();
+                            string FileName = row["FileName"].ToString();
+                            string FileNameId = row["FileNameId"].ToString();
                             string SiteCollectionURL = row["SiteCollectionURL"].ToString();
                             string WebURL = row["WebURL"].ToString();
                             string ListName = row["ListName"].ToString();
                             string ObjectType = row["ObjectType"].ToString();
-                            string ObjectName = row["ObjectName"].ToString();
+                            string FolderPath = row["FolderPath"].ToString();
                             string ErrorMessage = row["ErrorMessage"].ToString();
                             string ErrorTime = row["ErrorTime"].ToString();
                             string Criticality = row["Criticality"].ToString();
 
                             //For Dumping Data to File
-                            ListItemName = string.Format(@"<pfs><pi>{0}</pi><ct>{1}</ct><as>{2}</as><ap>{3}</ap><lin>{4}</lin><lii>{5}</lii><scu>{6}</scu><wu>{7}</wu><ln>{8}</ln><obt>{9}</obt><obn>{10}</obn><em>{11}</em><et>{12}</et><cri>{13}</cri><srv>{14}</srv></pfs>", ProfileId, ClassificationType, AgentServer, AbsolutePath, ListItemID, ListItemid, SiteCollectionURL, WebURL, ListName, ObjectType, ObjectName, ErrorMessage, ErrorTime, Criticality, MailPath);
-                            ListItemName = ListItemName + ListItemName;
-                            if (dtrowcount > 100)
+                            ListItemName = string.Format(@"<pfs><pi>{0}</pi><ct>{1}</ct><as>{2}</as><fp>{3}</fp><fn>{4}</fn><fni>{5}</fni><scu>{6}</scu><wu>{7}</wu><ln>{8}</ln><obt>{9}</obt><fop>{10}</fop><em>{11}</em><et>{12}</et><cri>{13}</cri><sn>{14}</sn></pfs>", ProfileId, ClassificationType, AgentServer, FilePath, FileName, FileNameId, SiteCollectionURL, WebURL, ListName, ObjectType, FolderPath, ErrorMessage, ErrorTime, Criticality, ServerName);
+                            scu = scu + ListItemName;
+                            if (dtrowcount % 100 == 0)
                             {
-                                System.IO.File.AppendAllText(m_ODFailedFilePath + "\\" + System.DateTime.Now.Ticks + ".txt", ListItemName);
+                                System.IO.File.AppendAllText(m_ODFailedFilePath + "\\" + System.DateTime.Now.Ticks + ".txt", scu);
+                                scu = "";
                             }
 
-                            if (!string.IsNullOrEmpty(scu))
+                            if (!string.IsNullOrEmpty(scu) && dtrowcount == m_ODFailedDataTable.Rows.Count)
                             {
-                                System.IO.File.AppendAllText(m_ODFailedFilePath + "\\" + System.DateTime.Now.Ticks + ".txt", ListItemName);
+                                System.IO.File.AppendAllText(m_ODFailedFilePath + "\\" + System.DateTime.Now.Ticks + ".txt", scu);
                             }
                         }
                         m_ODFailedDataTable.Clear();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using DDCDropBox;
@@ -80,6 +81,26 @@ public class DatabaseTests
         bool kept = File.Exists(broken);
         File.Delete(broken);
         Assert.True(kept);
+    }
+
+    [Fact]
+    public void RecordsThatTheCentralTablesRefuseStayOnDisk()
+    {
+        string one = Write("Success", Found("one.txt"));
+        string many = Write("Success", string.Concat(Enumerable.Range(1, 101).Select(i => Found(i + ".txt"))));
+        string failed = Write("Failed", "<pfs><pi>7</pi><ct>NA</ct><as>NA</as><fp>/f/refused.doc</fp><fni>0</fni><fop>f</fop><fn>refused.doc</fn><obt>File</obt><em>x</em><et>x</et><cri>NA</cri><sn>dropbox.new</sn></pfs>");
+        string older = File.ReadAllText(Path.Combine(StandIns.Bin, "CentralSchema.sql")).Replace("[FolderName]", "[Folder]").Replace("[FilePath] [nvarchar](2048)", "[FilePath] [int]");
+        Func<string[]> dumps = () => Directory.GetFiles(Path.Combine(Cache, "Failed"), "*.txt");
+
+        string journal = Central(older, j => j.Contains("/f/one.txt") && j.Contains("/f/100.txt") && !File.Exists(failed) && dumps().Any(d => File.ReadAllText(d).Contains("<fp>/f/refused.doc</fp>")));
+
+        bool kept = File.Exists(one) && File.Exists(many);
+        foreach (string file in dumps().Concat(new[] { one, many }))
+        {
+            File.Delete(file);
+        }
+        Assert.True(kept);
+        Assert.DoesNotContain("/f/101.txt", journal);
     }
 
     /// <summary>
