@@ -253,6 +253,7 @@ namespace DDCDropBox
                 {
                     DataBaseInfoPath = m_DllFolderPath + "\\dbinfo.dat";
                 }
+                m_FileLastUpdateTime = System.IO.File.GetLastWriteTime(DataBaseInfoPath);
                 string[] Details = System.IO.File.ReadAllLines(DataBaseInfoPath, System.Text.Encoding.Unicode);
                 if (Details.Length > 5)
                 {
@@ -914,7 +915,7 @@ namespace DDCDropBox
             try
             {
                 m_bIsThreadRunning = false;
-
+                CloseSQLConnection(m_ObjSqlConnection);
             }
             catch (Exception ex)
             {
