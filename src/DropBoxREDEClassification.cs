@@ -21,7 +21,6 @@ namespace DDCDropBox
             // Reverses the whole string before decoding, so hex pairs are read from its end, and
             // each pair's two digits are swapped too.
             input = new string(input.Reverse().ToArray());
-            var length = input.Length;
             var DecryptString = "";
 
             while (input.Length > 0)
@@ -34,7 +33,7 @@ namespace DDCDropBox
                 int it = by;
                 // Only the low eight bits of the XOR survive the byte cast below, so the high bits
                 // of the key have no effect on the output.
-                it = it ^ 9000;
+                it = it ^ SysazoEncryption.EncConstant;
                 by = (byte)it;
                 // Each decoded byte becomes one char in the 0–255 range, with no code-page
                 // conversion, unlike DecryptString2.
@@ -129,7 +128,7 @@ namespace DDCDropBox
                     Value = Value.Substring(2);
                     Int64 dec = Convert.ToInt64(hs, 16);
                     Int32 cr = Convert.ToInt32(dec);
-                    cr ^= 9000;
+                    cr ^= SysazoEncryption.EncConstant;
                     Byte[] bt = { (byte)cr };
                     // Maps the single byte through the system default ANSI code page into UTF-16,
                     // so bytes above 0x7F can decode differently from DecryptString.
@@ -294,9 +293,9 @@ namespace DDCDropBox
                     int ProfileID = 0;
                     // Grouping by path means duplicate entries for the same file are processed
                     // once.
-                    var mInternalFiles_GroupbyFileID = pDropBoxReclassificationDetail.ToList().GroupBy(x => x.FilePath);
+                    var mInternalFiles_GroupbyFilePath = pDropBoxReclassificationDetail.ToList().GroupBy(x => x.FilePath);
                     WriteErrorLog("DropBox-Reclassification", "Profile ID: " + pDropBoxReclassificationDetail.FirstOrDefault().ProfileId + " and Object Count: " + pDropBoxReclassificationDetail.Count.ToString());
-                    foreach (var file in mInternalFiles_GroupbyFileID)
+                    foreach (var file in mInternalFiles_GroupbyFilePath)
                     {
                         filePath = file.FirstOrDefault().FilePath;
                         
@@ -311,7 +310,7 @@ namespace DDCDropBox
                             WriteErrorLog("DropBox-Reclassification", "File Path: " + filePath);
                             WriteErrorLog("DropBox-Reclassification", "Objects under the above Folder: " + file.Count().ToString());
                             bool Isfind = false;
-                            List<DropBoxDeclassification> ClataToClassify = new List<DropBoxDeclassification>();
+                            List<DropBoxDeclassification> DataToClassify = new List<DropBoxDeclassification>();
                             for (int i = 0; i < file.Count(); i++)
                             {
                                 DropBoxDeclassification ob = new DropBoxDeclassification();
@@ -324,7 +323,7 @@ namespace DDCDropBox
                                 ob.ServerName = file.ElementAt(i).ServerName;
                                 ob.FileName = file.ElementAt(i).FileName;
                                 ob.ObjectType = file.ElementAt(i).ObjectType;
-                            ClataToClassify.Add(ob);
+                            DataToClassify.Add(ob);
                             }
 
                         try
@@ -361,12 +360,9 @@ namespace DDCDropBox
                                             {
                                                 
                                                 WriteErrorLog("DropBox-Reclassification", "Connection Created Successfully");
-                                                var CList = ClataToClassify.ToList().GroupBy(ele => ele.FilePath);
-                                                List<string> IsScanneds = new List<string>();
+                                                var CList = DataToClassify.ToList().GroupBy(ele => ele.FilePath);
                                                 foreach (var f in CList)
                                                 {
-                                                    var CFile = f;
-
                                                     string folderName = f.ElementAt(0).FolderName;
                                                     int fileId = f.ElementAt(0).FileId;
                                                     string strName = f.ElementAt(0).FileName;
@@ -581,10 +577,10 @@ namespace DDCDropBox
                             {
                                 // With no matching profile, one error is recorded per folder name,
                                 // using that folder's first item.
-                                var mInternalFiles_GroupbyFileID1 = ClataToClassify.ToList().GroupBy(x => x.FolderName);
+                                var mInternalFiles_GroupbyFolderName = DataToClassify.ToList().GroupBy(x => x.FolderName);
 
                                 WriteErrorLog("DropBox-Reclassification", "No profile found with the same id or with the same Folder selected");
-                                foreach (var folderGroup in mInternalFiles_GroupbyFileID1)
+                                foreach (var folderGroup in mInternalFiles_GroupbyFolderName)
                                 {
                                     var pServerName = folderGroup.ElementAt(0).ServerName;
                                     var pFileName = folderGroup.ElementAt(0).FileName;
@@ -703,7 +699,7 @@ namespace DDCDropBox
                         string ProfileID = pDropBoxDeclassificationDetail.FirstOrDefault().ProfileId;
                         var nProfileId = int.Parse(ProfileID);
                         bool Isfind = false;
-                        List<DropBoxDeclassification> ClataToClassify = new List<DropBoxDeclassification>();
+                        List<DropBoxDeclassification> DataToClassify = new List<DropBoxDeclassification>();
                         for (int i = 0; i < Folders.Count(); i++)
                         {
                             DropBoxDeclassification ob = new DropBoxDeclassification();
@@ -717,7 +713,7 @@ namespace DDCDropBox
                             ob.FileName = Folders.ElementAt(i).FileName;
                             ob.ObjectType = Folders.ElementAt(i).ObjectType;
 
-                            ClataToClassify.Add(ob);
+                            DataToClassify.Add(ob);
                         }
 
                         try
@@ -779,7 +775,7 @@ namespace DDCDropBox
                                 else
                                 {
                                         WriteErrorLog("DropBox-Declassification", "Connection created Successfully");
-                                        var FPath = ClataToClassify.ToList().GroupBy(ele => ele.FilePath);
+                                        var FPath = DataToClassify.ToList().GroupBy(ele => ele.FilePath);
                                         foreach (var f in FPath)
                                         {
                                             DBFileDetails = new DropBoxFileDetail();
@@ -796,7 +792,7 @@ namespace DDCDropBox
                                             List<string> ContentTypeNames = new List<string>();
                                             List<SqlParameter> ContentParameters = new List<SqlParameter>();
                                             Dictionary<string, string> Tagdata = new Dictionary<string, string>();
-                                            bool command = true;
+                                            bool bIsFirstParameter = true;
                                             for (int i = 0; i < f.Count(); i++)
                                             {
 
@@ -807,15 +803,15 @@ namespace DDCDropBox
                                                 // @ContentType0, @ContentType1, for the IN list, so
                                                 // content-type names are never placed in the SQL
                                                 // text.
-                                                string tempPanelView = "@ContentType" + i;
-                                                ContentParameters.Add(new SqlParameter(tempPanelView, ContentType));
-                                                if (command)
+                                                string parameterName = "@ContentType" + i;
+                                                ContentParameters.Add(new SqlParameter(parameterName, ContentType));
+                                                if (bIsFirstParameter)
                                                 {
-                                                    Content = tempPanelView;
-                                                    command = false;
+                                                    Content = parameterName;
+                                                    bIsFirstParameter = false;
                                                 }
                                                 else
-                                                    Content = Content + ", " + tempPanelView;
+                                                    Content = Content + ", " + parameterName;
                                             }
 
 

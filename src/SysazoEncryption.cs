@@ -8,7 +8,7 @@ namespace DDCDropBox
     /// </summary>
     public static class SysazoEncryption
     {
-        private const int EncConstant = 9000;
+        internal const int EncConstant = 9000;
 
         /// <summary>
         /// Encrypts plain text to Encrypted text
@@ -49,7 +49,6 @@ namespace DDCDropBox
             try
             {
                 input = new string(input.Reverse().ToArray());
-                var iCount = input.Length;
 
                 while (input.Length > 0)
                 {
