@@ -59,8 +59,6 @@ namespace DDCDropBox
                     Directory.CreateDirectory(m_LogFolderpath);
                 }
 
-                DatabaseInfo dbinfo = new DatabaseInfo();
-
                 ReadDBInfo();
                 m_OldDBName = m_DBInfo.DatabaseName;
 
@@ -108,7 +106,7 @@ namespace DDCDropBox
 
         private bool CreateColumnInSPSuccessDataTable()
         {
-            bool bFileDownloadStatus = true;
+            bool bIsCreated = true;
             try
             {
                 m_ODSuccessDataTable.TableName = "tblDropBoxSensitiveData";
@@ -120,19 +118,19 @@ namespace DDCDropBox
                 dataColumn.DataType = typeof(object);
                 m_ODSuccessDataTable.Columns.Add(dataColumn);
 
-                bFileDownloadStatus = true;
+                bIsCreated = true;
 
             }
             catch (Exception ex)
             {
                 objErrorLogDropBox.LogFile("Function Name : CreateColumnInODDataTable , Error :" + ex.Message, "DropboxDB");
             }
-            return bFileDownloadStatus;
+            return bIsCreated;
         }
 
         private bool CreateColumnInDBxFailedDataTable()
         {
-            bool bFileDownloadStatus = true;
+            bool bIsCreated = true;
             try
             {
                 m_ODFailedDataTable.TableName = "tblDropBoxErrorInfo";
@@ -201,13 +199,13 @@ namespace DDCDropBox
                 dataColumn.DataType = typeof(object);
                 m_ODFailedDataTable.Columns.Add(dataColumn);
 
-                bFileDownloadStatus = true;
+                bIsCreated = true;
             }
             catch (Exception ex)
             {
                 objErrorLogDropBox.LogFile("Function Name : CreateColumnInSPFailedDataTable , Error :" + ex.Message, "DropboxDB");
             }
-            return bFileDownloadStatus;
+            return bIsCreated;
         }
 
         private void InsertDBxFailedDataInTable(DateTime _When, string MailPath, string ClassificationType, string AgentServer, string AbsolutePath
@@ -317,22 +315,22 @@ namespace DDCDropBox
         }
         bool CheckTableExistance(SqlConnection ObjSqlConnection, string TableName)
         {
-            bool bIsFileExist = false;
+            bool bIsTableExist = false;
             string str = "SELECT COUNT(*) FROM " + TableName;
             try
             {
                 using (SqlCommand command = new SqlCommand(str, ObjSqlConnection))
                 {
                     command.ExecuteScalar();
-                    bIsFileExist = true;
+                    bIsTableExist = true;
                 }
             }
             catch (Exception)
             {
-                bIsFileExist = false;
+                bIsTableExist = false;
                 objErrorLogDropBox.LogFile(TableName + "SQL Table ont exist.", "DropboxDB");
             }
-            return bIsFileExist;
+            return bIsTableExist;
         }
 
         bool BulkErrorInfoInsertInMainDB()
@@ -407,7 +405,6 @@ namespace DDCDropBox
 
                 ReadDBInfo();
 
-                string SharePointServer = string.Empty;
                 if (m_OldDBName != m_DBInfo.DatabaseName)
                 {
                     CreateDestinationDB();
@@ -437,8 +434,7 @@ namespace DDCDropBox
                     while (_insertQueryWaitingList.Value.Count > 0)
                     {
                         iCount++;
-                        string texttocheck = iCount.ToString();
-                        objErrorLogDropBox.LogFile(texttocheck, "DropboxDB");
+                        objErrorLogDropBox.LogFile(iCount.ToString(), "DropboxDB");
                         using (SqlCommand mySqlCommand = new SqlCommand())
                         {
                             mySqlCommand.Connection = myConnection;
@@ -465,12 +461,12 @@ namespace DDCDropBox
                                 cacheFilePath = _insertQueryWaitingList.Value.Dequeue();
                             }
 
-                            string strSharePointServer = string.Empty;
+                            string strDropBoxServer = string.Empty;
                             int rowCount = 0;
                             try
                             {
-                                mySqlCommand.CommandText = GetQuery(cacheFilePath, mySqlCommand, ref strSharePointServer);
-                                if (!string.IsNullOrEmpty(strSharePointServer) && !string.IsNullOrEmpty(mySqlCommand.CommandText))
+                                mySqlCommand.CommandText = GetQuery(cacheFilePath, mySqlCommand, ref strDropBoxServer);
+                                if (!string.IsNullOrEmpty(strDropBoxServer) && !string.IsNullOrEmpty(mySqlCommand.CommandText))
                                 {
                                     rowCount = mySqlCommand.ExecuteNonQuery();
                                 }
@@ -485,11 +481,11 @@ namespace DDCDropBox
                                                                 begin
                                                                 insert into DropBoxServerDetails([DropBoxServer]) Values(@DropBoxServer)
                                                                 end";
-                            mySqlCommand.Parameters.AddWithValue("@DropBoxServer", strSharePointServer);
+                            mySqlCommand.Parameters.AddWithValue("@DropBoxServer", strDropBoxServer);
 
                             try
                             {
-                                if (!string.IsNullOrEmpty(strSharePointServer))
+                                if (!string.IsNullOrEmpty(strDropBoxServer))
                                 {
                                     rowCount = mySqlCommand.ExecuteNonQuery();
                                 }
@@ -637,11 +633,11 @@ namespace DDCDropBox
                 lock (Locker_Failed)
                 {
                     int dtrowcount = 0;
-                    string ListItemName = "";
+                    string strRecord = "";
 
                     if (m_ODFailedDataTable.Rows.Count > 0)
                     {
-                        string scu = "";
+                        string strRecords = "";
                         foreach (DataRow row in m_ODFailedDataTable.Rows)
                         {
                             dtrowcount++;
@@ -662,17 +658,17 @@ namespace DDCDropBox
                             string Criticality = row["Criticality"].ToString();
 
                             //For Dumping Data to File
-                            ListItemName = string.Format(@"<pfs><pi>{0}</pi><ct>{1}</ct><as>{2}</as><fp>{3}</fp><fn>{4}</fn><fni>{5}</fni><scu>{6}</scu><wu>{7}</wu><ln>{8}</ln><obt>{9}</obt><fop>{10}</fop><em>{11}</em><et>{12}</et><cri>{13}</cri><sn>{14}</sn></pfs>", ProfileId, ClassificationType, AgentServer, FilePath, FileName, FileNameId, SiteCollectionURL, WebURL, ListName, ObjectType, FolderPath, ErrorMessage, ErrorTime, Criticality, ServerName);
-                            scu = scu + ListItemName;
+                            strRecord = string.Format(@"<pfs><pi>{0}</pi><ct>{1}</ct><as>{2}</as><fp>{3}</fp><fn>{4}</fn><fni>{5}</fni><scu>{6}</scu><wu>{7}</wu><ln>{8}</ln><obt>{9}</obt><fop>{10}</fop><em>{11}</em><et>{12}</et><cri>{13}</cri><sn>{14}</sn></pfs>", ProfileId, ClassificationType, AgentServer, FilePath, FileName, FileNameId, SiteCollectionURL, WebURL, ListName, ObjectType, FolderPath, ErrorMessage, ErrorTime, Criticality, ServerName);
+                            strRecords = strRecords + strRecord;
                             if (dtrowcount % 100 == 0)
                             {
-                                System.IO.File.AppendAllText(m_ODFailedFilePath + "\\" + System.DateTime.Now.Ticks + ".txt", scu);
-                                scu = "";
+                                System.IO.File.AppendAllText(m_ODFailedFilePath + "\\" + System.DateTime.Now.Ticks + ".txt", strRecords);
+                                strRecords = "";
                             }
 
-                            if (!string.IsNullOrEmpty(scu) && dtrowcount == m_ODFailedDataTable.Rows.Count)
+                            if (!string.IsNullOrEmpty(strRecords) && dtrowcount == m_ODFailedDataTable.Rows.Count)
                             {
-                                System.IO.File.AppendAllText(m_ODFailedFilePath + "\\" + System.DateTime.Now.Ticks + ".txt", scu);
+                                System.IO.File.AppendAllText(m_ODFailedFilePath + "\\" + System.DateTime.Now.Ticks + ".txt", strRecords);
                             }
                         }
                         m_ODFailedDataTable.Clear();
@@ -734,14 +730,14 @@ namespace DDCDropBox
             }
         }
 
-        private string GetQuery(string cacheFilePath, SqlCommand sqlComm, ref string strSharePointServer)
+        private string GetQuery(string cacheFilePath, SqlCommand sqlComm, ref string strDropBoxServer)
         {
             if (!System.IO.File.Exists(cacheFilePath))
             {
                 return null;
             }
             string strqry = string.Empty;
-            int isrowCountCrossLimit = 1;
+            int iQueryCount = 1;
             try
             {
                 string xmlString = System.IO.File.ReadAllText(cacheFilePath);
@@ -764,26 +760,19 @@ namespace DDCDropBox
                     totalValues = (PatternDRxTotalValue)Serializer.Deserialize(sr);
                     foreach (var patterns in totalValues.PatternCollection)
                     {
-                        strSharePointServer = patterns.ServerName;
+                        strDropBoxServer = patterns.ServerName;
                         foreach (string strQuery in GetQuery(patterns))
                         {
                             strqry = strqry + strQuery + Environment.NewLine;
-                            isrowCountCrossLimit++;
-                            if (isrowCountCrossLimit > 100)
+                            iQueryCount++;
+                            if (iQueryCount > 100)
                             {
                                 sqlComm.CommandText = strqry;
-                                try
-                                {
-                                    objErrorLogDropBox.LogFile(sqlComm.CommandText, "DropboxDB");
-                                    sqlComm.ExecuteNonQuery();
-                                    sqlComm.CommandText = string.Empty;
-                                    strqry = string.Empty;
-                                    isrowCountCrossLimit = 1;
-                                }
-                                catch
-                                {
-                                    throw;
-                                }
+                                objErrorLogDropBox.LogFile(sqlComm.CommandText, "DropboxDB");
+                                sqlComm.ExecuteNonQuery();
+                                sqlComm.CommandText = string.Empty;
+                                strqry = string.Empty;
+                                iQueryCount = 1;
                             }
                         }
                     }
@@ -854,19 +843,12 @@ namespace DDCDropBox
             string strParseDate = dt.Year.ToString() + '-' + dt.Month.ToString("00") + '-' + dt.Day.ToString("00") + ' '
                      + dt.Hour.ToString("00") + ':' + dt.Minute.ToString("00") + ':' + dt.Second.ToString("00");
 
-            try
-            {
-                strQuery = string.Format(str, Convert.ToString(patterns.LastClassifyTime).Replace("'", "''"), patterns.ServerName.Replace("'", "''"),
-                                                                patterns.PatternNameList.Replace("'", "''"),
-                                                                patterns.RLT.ToString().Replace("'", "''"), (patterns.DataOwner).ToString().Replace("'", "''"),
-                                                                strParseDate.Replace("'", "''"), "", SqlNumber(patterns.ProfileId), patterns.LastModificationTime.ToString().Replace("'", "''"),
-                                                                patterns.FilePath.ToString().Replace("'", "''"), patterns.FileName.ToString().Replace("'", "''"), SqlNumber(patterns.FileNameId), patterns.FolderName.Replace("'", "''"),
-                                                                "file", SqlNumber(patterns.COUNT), SqlNumber(patterns.MVT), Convert.ToString(patterns.TemplateList).Replace("'", "''"));
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            strQuery = string.Format(str, Convert.ToString(patterns.LastClassifyTime).Replace("'", "''"), patterns.ServerName.Replace("'", "''"),
+                                                            patterns.PatternNameList.Replace("'", "''"),
+                                                            patterns.RLT.ToString().Replace("'", "''"), (patterns.DataOwner).ToString().Replace("'", "''"),
+                                                            strParseDate.Replace("'", "''"), "", SqlNumber(patterns.ProfileId), patterns.LastModificationTime.ToString().Replace("'", "''"),
+                                                            patterns.FilePath.ToString().Replace("'", "''"), patterns.FileName.ToString().Replace("'", "''"), SqlNumber(patterns.FileNameId), patterns.FolderName.Replace("'", "''"),
+                                                            "file", SqlNumber(patterns.COUNT), SqlNumber(patterns.MVT), Convert.ToString(patterns.TemplateList).Replace("'", "''"));
             yield return strQuery;
 
             if (patternNameList.Length > 0)
@@ -925,7 +907,7 @@ namespace DDCDropBox
 
         private bool CloseSQLConnection(SqlConnection ObjSqlConnection)
         {
-            bool bFileClosed = true;
+            bool bIsClosed = true;
             try
             {
                 ObjSqlConnection.Close();
@@ -935,7 +917,7 @@ namespace DDCDropBox
             {
                 objErrorLogDropBox.LogFile("Function Name : CloseSQLConnection , Error :" + ex.Message, "DropboxDB");
             }
-            return bFileClosed;
+            return bIsClosed;
         }
 
         #endregion
@@ -1017,9 +999,8 @@ namespace DDCDropBox
                                 mySqlCommand.CommandText = sqlCreateTableQry;
                                 mySqlCommand.ExecuteNonQuery();
                             }
-                            catch (Exception inner)
+                            catch (Exception)
                             {
-                                Exception ex = inner;
                             }
 
                             TableName = "tblDropBoxErrorInfo";
@@ -1062,9 +1043,8 @@ namespace DDCDropBox
                                 mySqlCommand.CommandText = sqlCreateTableQryforErrorInfoTable;
                                 mySqlCommand.ExecuteNonQuery();
                             }
-                            catch (Exception inner)
+                            catch (Exception)
                             {
-                                Exception ex = inner;
                             }
 
                             try
@@ -1083,9 +1063,8 @@ namespace DDCDropBox
                                 mySqlCommand.CommandText = sqlCreateTableQryforExcludedList;
                                 mySqlCommand.ExecuteNonQuery();
                             }
-                            catch (Exception inner)
+                            catch (Exception)
                             {
-                                Exception ex = inner;
                             }
                             #endregion
 
