@@ -652,14 +652,9 @@ namespace DDCDropBox
             string strTagging = string.Empty;
             string strTagCompliance1 = string.Empty;
             string strDBTag = string.Empty;
-            string strFilePermissions = string.Empty;
             System.IO.Stream downloadStream = null;
             MemoryStream fileStream = new MemoryStream();
-            string contentType = string.Empty;
-            string strModifyTimeInStrFormat = string.Empty;
             ErrorDetail error = new ErrorDetail();
-            Tagging tg = new Tagging();
-            string docid = string.Empty;
             try
             {
                 // read the complete document in to memory, it is used for
@@ -707,8 +702,6 @@ namespace DDCDropBox
             strTagging = string.Empty;
 
 
-            string content = Processeddata;
-            int countt = Processeddata.Length;
             Processeddata = Processeddata.Replace("\0", "");
             Processeddata = Processeddata.Replace("ÿ", "");
             strTagging = objDataDiscovery.GetSensitiveInfo(Processeddata, ref error, ref strTagCompliance1, ref strDBTag);
@@ -1156,10 +1149,10 @@ namespace DDCDropBox
                         }
                     }
 
-                    bool LlockTaken = false;
+                    bool bLockTaken = false;
                     try
                     {
-                        Monitor.Enter(Locker_Box, ref LlockTaken);
+                        Monitor.Enter(Locker_Box, ref bLockTaken);
 
                         log.LogFile("Folder : " + objFolderCollection + " enter in Parallel Tasking  ", m_ProfileName);
 
@@ -1177,7 +1170,7 @@ namespace DDCDropBox
                     }
                     finally
                     {
-                        if (LlockTaken) Monitor.Exit(Locker_Box);
+                        if (bLockTaken) Monitor.Exit(Locker_Box);
                     }
                 });
             }
@@ -1336,12 +1329,12 @@ namespace DDCDropBox
 
                             string strservertime = responseJson.StringOf("entries[i].server_modified");
                             string strclienttime = responseJson.StringOf("entries[i].client_modified");
-                            DateTime strserver = Convert.ToDateTime(strservertime).ToLocalTime();
-                            DateTime strclient = Convert.ToDateTime(strclienttime).ToLocalTime();
-                            string strLastModifyTimeInStrFormat1;
-                            string strLastModifyTimeInStrFormat2;
-                            strLastModifyTimeInStrFormat1 = strserver.ToString("yyyy") + "-" + strserver.ToString("MM") + "-" + strserver.ToString("dd") + " " + strserver.ToString("HH") + ":" + strserver.ToString("mm") + ":" + strserver.ToString("ss");
-                            strLastModifyTimeInStrFormat2 = strclient.ToString("yyyy") + "-" + strclient.ToString("MM") + "-" + strclient.ToString("dd") + " " + strclient.ToString("HH") + ":" + strclient.ToString("mm") + ":" + strclient.ToString("ss");
+                            DateTime dtServer = Convert.ToDateTime(strservertime).ToLocalTime();
+                            DateTime dtClient = Convert.ToDateTime(strclienttime).ToLocalTime();
+                            string strLastModifyServerTime;
+                            string strLastModifyClientTime;
+                            strLastModifyServerTime = dtServer.ToString("yyyy") + "-" + dtServer.ToString("MM") + "-" + dtServer.ToString("dd") + " " + dtServer.ToString("HH") + ":" + dtServer.ToString("mm") + ":" + dtServer.ToString("ss");
+                            strLastModifyClientTime = dtClient.ToString("yyyy") + "-" + dtClient.ToString("MM") + "-" + dtClient.ToString("dd") + " " + dtClient.ToString("HH") + ":" + dtClient.ToString("mm") + ":" + dtClient.ToString("ss");
                             if (strFilePath.LastIndexOf('.') > 0)
                             {
                                 log.LogFile(fileOrFolderorObject + " path : " + strFilePath, m_ProfileName);
@@ -1356,8 +1349,8 @@ namespace DDCDropBox
                                 objDropBoxFileDetail.strFolderName = GetRootFolderName(strFilePath);
                                 objDropBoxFileDetail.strFolderPath = strFolderPath;
                                 objDropBoxFileDetail.strProfileID = objProfile.ProfileID;
-                                objDropBoxFileDetail.LastModifyServerTime = strLastModifyTimeInStrFormat1;
-                                objDropBoxFileDetail.LastModifyClientTime = strLastModifyTimeInStrFormat2;
+                                objDropBoxFileDetail.LastModifyServerTime = strLastModifyServerTime;
+                                objDropBoxFileDetail.LastModifyClientTime = strLastModifyClientTime;
                                 objDropBoxFileDetail.strTemplateID = strTemplateID;
                                 this.ClassifySelectedFile(rest, objProfile, objDataDiscovery, dbx, objDropBoxFileDetail, lAuthenticationString);
 
@@ -1419,7 +1412,7 @@ namespace DDCDropBox
             {
                 if (bIsModified)
                 {
-                    DropBoxFileDetail objDropBoxFileDetail1 = ProcessSelectedFileMain(rest, objProfile, objDataDiscovery, dbx, objDropBoxFileDetail, strAccessToken);
+                    ProcessSelectedFileMain(rest, objProfile, objDataDiscovery, dbx, objDropBoxFileDetail, strAccessToken);
 
                     string tagid = objProfile.ProfileChecksum.ToString();
                     string LastModifyServerTime = objDropBoxFileDetail.LastModifyServerTime;
@@ -1448,9 +1441,9 @@ namespace DDCDropBox
                             {
                                 if (tg.TagIntoFile(rest, objDropBoxFileDetail, objDropBoxFileDetail.strProfileID.ToString(), tagid, LastModifyServerTime, "<" + objDropBoxFileDetail.COUNT + "><" + objDropBoxFileDetail.MVT + "><" + objDropBoxFileDetail.RLT + ">"))
                                 {
-                                    DateTime strLastClassifyTime = DateTime.Now;
-                                    string strLastClassifyTime1 = strLastClassifyTime.ToString("yyyy") + "-" + strLastClassifyTime.ToString("MM") + "-" + strLastClassifyTime.ToString("dd") + " " + strLastClassifyTime.ToString("HH") + ":" + strLastClassifyTime.ToString("mm") + ":" + strLastClassifyTime.ToString("ss");
-                                    objDropBoxFileDetail.strLastClassifyTime = strLastClassifyTime1;
+                                    DateTime dtLastClassifyTime = DateTime.Now;
+                                    string strLastClassifyTime = dtLastClassifyTime.ToString("yyyy") + "-" + dtLastClassifyTime.ToString("MM") + "-" + dtLastClassifyTime.ToString("dd") + " " + dtLastClassifyTime.ToString("HH") + ":" + dtLastClassifyTime.ToString("mm") + ":" + dtLastClassifyTime.ToString("ss");
+                                    objDropBoxFileDetail.strLastClassifyTime = strLastClassifyTime;
                                     objDropBoxFileDetail = SuccessReportTempfuntionForDB(objDropBoxFileDetail);
 
                                 }
@@ -1480,36 +1473,34 @@ namespace DDCDropBox
             try
             {
 
-                DateTime sm1 = Convert.ToDateTime(objDropBoxFileDetail.LastModifyServerTime);
-                long lserver = sm1.Ticks;
+                DateTime dtServerModified = Convert.ToDateTime(objDropBoxFileDetail.LastModifyServerTime);
+                long lserver = dtServerModified.Ticks;
                 long profilechecksum = objProfile.ProfileChecksum;
 
                 Dictionary<string, string> lTagValueCollection = new Dictionary<string, string>();
                 lTagValueCollection = GetTagFromFile(rest,objDropBoxFileDetail);
 
-                long llts = 0;
-                long lltc = 0;
-                string strtagcs = string.Empty;
-                string strtagms = string.Empty;
+                long lTagChecksum = 0;
+                long lTagModifiedTicks = 0;
+                string strTagChecksum = string.Empty;
+                string strTagModifiedTime = string.Empty;
 
                 if (lTagValueCollection.Count > 0)
                 {
-                    strtagcs = lTagValueCollection["SysazoTag2"];
-                    strtagms = lTagValueCollection["SysazoTag3"];
+                    strTagChecksum = lTagValueCollection["SysazoTag2"];
+                    strTagModifiedTime = lTagValueCollection["SysazoTag3"];
                 }
 
-                if (!string.IsNullOrEmpty(strtagcs))
+                if (!string.IsNullOrEmpty(strTagChecksum))
                 {
-                    llts = Convert.ToInt64(strtagcs);
+                    lTagChecksum = Convert.ToInt64(strTagChecksum);
                 }
-                if (!string.IsNullOrEmpty(strtagms))
+                if (!string.IsNullOrEmpty(strTagModifiedTime))
                 {
-                    DateTime sm = Convert.ToDateTime(strtagms);
-                    long lmss = sm.Ticks;
-                    lltc = lmss;
+                    lTagModifiedTicks = Convert.ToDateTime(strTagModifiedTime).Ticks;
                 }
 
-                if ((lserver > lltc) || (profilechecksum > llts))
+                if ((lserver > lTagModifiedTicks) || (profilechecksum > lTagChecksum))
                 {
                     bIsModified = true;
                 }
@@ -1531,15 +1522,15 @@ namespace DDCDropBox
             {
                 if (!string.IsNullOrEmpty(path))
                 {
-                    int find1 = path.IndexOf("/");
+                    int iFirstSlash = path.IndexOf("/");
 
-                    if (find1 >= 0)
+                    if (iFirstSlash >= 0)
                     {
-                        string result = path.Substring(find1 + 1);
-                        int find = result.IndexOf("/");
-                        if (find > 0)
+                        string result = path.Substring(iFirstSlash + 1);
+                        int iNextSlash = result.IndexOf("/");
+                        if (iNextSlash > 0)
                         {
-                            RootFolderName = path.Substring(find1 + 1, find);
+                            RootFolderName = path.Substring(iFirstSlash + 1, iNextSlash);
                         }
                     }
 
@@ -1576,8 +1567,6 @@ namespace DDCDropBox
 
                 string s = rest.FullRequestString("POST", "/2/files/get_metadata", jsonReqBody.Emit());
 
-                string groupValue = string.Empty;
-
                 Chilkat.JsonObject jsonResp = new Chilkat.JsonObject();
                 jsonResp.Load(s);
                 jsonResp.EmitCompact = false;
@@ -1610,9 +1599,6 @@ namespace DDCDropBox
 
         public DropBoxFileDetail ProcessSelectedFileMain(Chilkat.Rest rest, Profile objProfile, DataDiscovery objDataDiscovery, DropboxClient dbx, DropBoxFileDetail objDropBoxFileDetail, string strAccessToken)
         {
-            string Processeddata = string.Empty;
-            string strTagging = string.Empty;
-            string strTagCompliance1 = string.Empty;
             string contentType = string.Empty;
 
             try
