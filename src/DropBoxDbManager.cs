@@ -38,7 +38,7 @@ namespace DDCDropBox
             {
                 // Any failure, including directory creation, returns null instead of throwing, so
                 // callers must check for null.
-                return null; ;
+                return null;
             }
         }
         public static string LoadDropBoxFailedDataIntoFile(string interimFileContent, string extension=".DBxtmp")
@@ -56,7 +56,7 @@ namespace DDCDropBox
             }
             catch
             {
-                return null; ;
+                return null;
             }
         }
 

@@ -142,8 +142,6 @@ namespace DDCDropBox
 
             string strResponse = rest.FullRequestString("POST", "/2/files/get_metadata", json.Emit());
 
-            string strTag1 = string.Empty;
-
 
             Chilkat.JsonObject jResp = new Chilkat.JsonObject();
             jResp.Load(strResponse);
